@@ -45,7 +45,8 @@ public class SetupTests : IDisposable {
 	static Form Find (Func<Form, bool> match) => Wait (() => Application.OpenForms.Cast<Form> ().ToArray ().FirstOrDefault (match));
 	static Form Window () => Find (form => form.Text == "Drywall Limiter Setup" && form.Controls.OfType<TextBox> ().Any ());
 	static Control Get (Form form, string text) => form.Controls.Cast<Control> ().FirstOrDefault (control => control.Text == text);
-	static void Click (Form form, string text) => form.BeginInvoke ((Action) (((Button) Wait (() => Get (form, text))).PerformClick));
+	// PerformClick does nothing while a button can't be selected, as while a modal box disables its window.
+	static void Click (Form form, string text) => form.BeginInvoke ((Action) Wait (() => Get (form, text) is Button button && button.CanSelect ? button : null).PerformClick);
 	void AssertInstalled (string parent) {
 		Assert.Equal (File.ReadAllBytes (Source ("stubs/plugin.vst3")), File.ReadAllBytes (Path.Combine (parent, Bundle, "Contents", "x86_64-win", Bundle)));
 		Assert.Equal (File.ReadAllBytes (Source ("src/moduleinfo.json")), File.ReadAllBytes (Path.Combine (parent, Bundle, "Contents", "Resources", "moduleinfo.json")));
@@ -88,8 +89,9 @@ public class SetupTests : IDisposable {
 		Form window = Window ();
 		Click (window, "Install");
 		Click (Find (form => form != window), "OK");
-		Wait (() => Application.OpenForms.Count == 1 ? window : null);
-		Assert.True (Get (window, "Install").Visible);
+		Wait (() => Get (window, "Install").CanSelect ? window : null);
+		// Mono now and then loses the window's quit message when it closes while the box's own X events are pending.
+		Thread.Sleep (500);
 		Close (thread, window, "Cancel");
 	}
 	[Fact]
