@@ -60,7 +60,7 @@ class Setup {
 				TextBox destination = new TextBox { Text = root, ReadOnly = true, AccessibleName = "VST3 install folder", Bounds = new Rectangle (layout (60), layout (84), layout (472), layout (32)) };
 				Button browse = new Button { Text = "Choose folder...", Bounds = new Rectangle (layout (540), layout (80), layout (140), layout (32)) };
 				// The chosen path replaces the captured root, so a later Install click uses it.
-				browse.Click += (param0, param1) => {
+				browse.Click += (sender, e) => {
 					using (FolderBrowserDialog choice = new FolderBrowserDialog { Description = "Choose the parent folder for " + Product, SelectedPath = root }) {
 						if (choice.ShowDialog (window) == DialogResult.OK) {
 							root = choice.SelectedPath;
